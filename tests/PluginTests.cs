@@ -10,6 +10,9 @@ public class PluginTests
 {
     static readonly string Root = FindRoot();
     static readonly string Stubs = Path.Combine(Root, "stubs");
+    // tests/bin/<Configuration>/net10.0/: the plugin is built in the same configuration.
+    static readonly string Plugin = Path.Combine(Root, "src", "bin",
+        new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48", "check_windows_dns.exe");
 
     static string FindRoot()
     {
@@ -20,10 +23,8 @@ public class PluginTests
 
     static (int Code, string Output) Run(string names, string delay, params string[] args)
     {
-        // tests/bin/<Configuration>/net10.0/: the plugin is built in the same configuration.
-        string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var info = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-        info.ArgumentList.Add(Path.Combine(Root, "src", "bin", configuration, "net48", "check_windows_dns.exe"));
+        info.ArgumentList.Add(Plugin);
         foreach (string arg in args) info.ArgumentList.Add(arg);
         info.Environment["MONO_IOMAP"] = "all";
         info.Environment["DCDIAG_NAMES"] = names;
