@@ -56,13 +56,13 @@ namespace check_windows_dns {
             set {
                 // Delegates built from the same static method compare equal, so this fresh
                 // delegate is enough for -= to detach the handler attached to the previous timer.
-                System.Timers.ElapsedEventHandler value2 = new System.Timers.ElapsedEventHandler(pluginTimedout);
+                System.Timers.ElapsedEventHandler handler = new System.Timers.ElapsedEventHandler(pluginTimedout);
                 if ((_timer != null)) {
-                    _timer.Elapsed -= value2;
+                    _timer.Elapsed -= handler;
                 }
                 _timer = value;
                 if ((_timer != null)) {
-                    _timer.Elapsed += value2;
+                    _timer.Elapsed += handler;
                 }
             }
         }
