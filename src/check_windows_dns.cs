@@ -185,8 +185,6 @@ namespace check_windows_dns {
                     ExitToNagios(UNKNOWN, ("UNKNOWN - File not found (" + path + ")"));
                 }
                 
-                // inicializa objeto process
-                System.Diagnostics.Process dcdiag = new System.Diagnostics.Process();
                 // inicializa objeto info del process
                 System.Diagnostics.ProcessStartInfo dcdiagStartInfo = new System.Diagnostics.ProcessStartInfo();
                 
@@ -205,7 +203,7 @@ namespace check_windows_dns {
                 dcdiagStartInfo.RedirectStandardOutput = true;
                 
                 // ejecuta el programa
-                dcdiag = System.Diagnostics.Process.Start(dcdiagStartInfo);
+                System.Diagnostics.Process dcdiag = System.Diagnostics.Process.Start(dcdiagStartInfo);
 
                 // captura salida estandar
                 System.IO.StreamReader stdoutReader = dcdiag.StandardOutput;
