@@ -180,7 +180,7 @@ namespace check_windows_dns {
                 }
 
                 // check if the dcdiag.exe exists
-                if ((System.IO.File.Exists(path) == false)) {
+                if (!System.IO.File.Exists(path)) {
                     // sale con error unknown
                     ExitToNagios(UNKNOWN, ("UNKNOWN - File not found (" + path + ")"));
                 }
