@@ -290,12 +290,12 @@ namespace check_windows_dns {
         /// </summary>
         public static void PrintHelp() {
             System.Console.WriteLine();
-            System.Console.WriteLine("check_windows_dns - Version 1.5");
+            System.Console.WriteLine((PROGRAMNAME + " - " + VERSION));
             System.Console.WriteLine(("Copyright (C) 2013-" 
-                            + (Convert.ToString(System.DateTime.Now.Year) + " Sample Tools Ltd")));
-            System.Console.WriteLine("Report Bugs to:support@sampletools.example");
+                            + (Convert.ToString(System.DateTime.Now.Year) + (" " + AUTHOR))));
+            System.Console.WriteLine(("Report Bugs to:" + EMAIL));
             System.Console.WriteLine();
-            System.Console.WriteLine("check_windows_dns plugin for monitoring. Checks windows DNS service");
+            System.Console.WriteLine((PROGRAMNAME + " plugin for monitoring. Checks windows DNS service"));
             System.Console.WriteLine();
             System.Console.WriteLine("Usage:");
             System.Console.WriteLine("     path     - Full Path to dcdiag (default: C:\\Windows\\system32\\dcdiag.exe)");
@@ -313,10 +313,10 @@ namespace check_windows_dns {
         /// </summary>
         public static void PrintUsage() {
             System.Console.WriteLine();
-            System.Console.WriteLine("check_windows_dns path=<Fullpath>\r\n");
+            System.Console.WriteLine((PROGRAMNAME + " path=<Fullpath>\r\n"));
             System.Console.WriteLine(("Copyright (C) 2013-" 
-                            + (Convert.ToString(System.DateTime.Now.Year) + " Sample Tools Ltd")));
-            System.Console.WriteLine("Report Bugs to:support@sampletools.example");
+                            + (Convert.ToString(System.DateTime.Now.Year) + (" " + AUTHOR))));
+            System.Console.WriteLine(("Report Bugs to:" + EMAIL));
             
             // exit
             ExitToNagios(UNKNOWN, null);
@@ -327,10 +327,10 @@ namespace check_windows_dns {
         /// </summary>
         public static void PrintVersion() {
             System.Console.WriteLine();
-            System.Console.WriteLine("check_windows_dns - Version 1.5");
+            System.Console.WriteLine((PROGRAMNAME + " - " + VERSION));
             System.Console.WriteLine(("Copyright (C) 2013-" 
-                            + (Convert.ToString(System.DateTime.Now.Year) + " Sample Tools Ltd")));
-            System.Console.WriteLine("Report Bugs to:support@sampletools.example");
+                            + (Convert.ToString(System.DateTime.Now.Year) + (" " + AUTHOR))));
+            System.Console.WriteLine(("Report Bugs to:" + EMAIL));
             
             // exit
             ExitToNagios(UNKNOWN, null);
